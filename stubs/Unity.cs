@@ -235,7 +235,8 @@ namespace UnityEngine
             pending.RemoveAll(p => !p.Target);
         }
 
-        public static IEnumerable<T> FindAll<T>() => objects.ToArray().SelectMany(o => o.components.OfType<T>());
+        /// <summary>The components of a type on objects active in the hierarchy, as FindObjectsOfType gives them.</summary>
+        public static IEnumerable<T> FindAll<T>() => objects.Where(o => o.activeInHierarchy).ToArray().SelectMany(o => o.components.OfType<T>());
 
         static void Send(string message)
         {
@@ -271,6 +272,7 @@ namespace UnityEngine
             if (!obj) return;
             if (obj is GameObject go)
             {
+                go.destroyed = true;
                 foreach (Transform child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
                 foreach (var c in go.components.ToArray()) DestroyNow(c);
                 go.transform.Reparent(null);
@@ -279,6 +281,7 @@ namespace UnityEngine
             else if (obj is Component c)
             {
                 if (c is Transform && !c.gameObject.destroyed) { DestroyNow(c.gameObject); return; }
+                if (c is Transform) { c.destroyed = true; return; }
                 c.gameObject.components.Remove(c);
                 if (c is MonoBehaviour b && b.awake) Call(b, "OnDestroy");
             }
@@ -297,7 +300,7 @@ namespace UnityEngine
                 if (pair.Key is Component source && source is not Transform)
                     for (Type t = source.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
                         foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                            if (!field.IsNotSerialized && (field.IsPublic || field.IsDefined(typeof(SerializeField)) || t.Assembly == typeof(Engine).Assembly))
+                            if (!field.IsDefined(typeof(NonSerializedAttribute)) && (field.IsPublic || field.IsDefined(typeof(SerializeField)) || t.Assembly == typeof(Engine).Assembly))
                                 field.SetValue(pair.Value, Remap(field.GetValue(source), map));
             Wake(root);
             return root;

@@ -13,7 +13,7 @@ public static class Level
     public static LevelKind Kind { get; private set; }
     public static readonly HashSet<InputKey> Held = new HashSet<InputKey>();
     /// <summary>Points to aim at from the start: the far wall, the floor of the crawl space, the closed cell.</summary>
-    public static readonly Vector3 FarWall = new Vector3(0f, 2.4f, 6f), CrawlSpace = new Vector3(-8f, .5f, 0f), Cell = new Vector3(2.6f, 1.6f, 0f);
+    public static readonly Vector3 FarWall = new Vector3(0f, 1.2f, 6f), CrawlSpace = new Vector3(-8f, .5f, 5.5f), Cell = new Vector3(-7.6f, .94f, 5.5f);
     public const float EyeHeight = 1.6f;
     static int spawned;
 
@@ -32,17 +32,17 @@ public static class Level
         CreatePlayer(Vector3.zero, null);
         Box("Floor", new Vector3(0f, -.5f, 0f), new Vector3(40f, 1f, 40f));
         Box("Far wall", new Vector3(0f, 2f, 6.5f), new Vector3(6f, 4f, 1f));
-        Box("Crawl space ceiling", new Vector3(-6.5f, 2.3f, 0f), new Vector3(7f, 2f, 6f));
-        // The closed cell: 0.5 x 0.4 x 0.5 inside, entered through a 0.2 x 0.2 hole in its front wall.
-        Box("Cell base", new Vector3(2.35f, .6f, 0f), new Vector3(.7f, 1.2f, .7f));
-        Box("Cell roof", new Vector3(2.35f, 1.65f, 0f), new Vector3(.7f, .1f, .7f));
-        Box("Cell back", new Vector3(2.65f, 1.4f, 0f), new Vector3(.1f, .4f, .7f));
-        Box("Cell side", new Vector3(2.35f, 1.4f, -.3f), new Vector3(.7f, .4f, .1f));
-        Box("Cell side", new Vector3(2.35f, 1.4f, .3f), new Vector3(.7f, .4f, .1f));
-        Box("Cell front", new Vector3(2.05f, 1.25f, 0f), new Vector3(.1f, .1f, .5f));
-        Box("Cell front", new Vector3(2.05f, 1.55f, 0f), new Vector3(.1f, .1f, .5f));
-        Box("Cell front", new Vector3(2.05f, 1.4f, -.175f), new Vector3(.1f, .2f, .15f));
-        Box("Cell front", new Vector3(2.05f, 1.4f, .175f), new Vector3(.1f, .2f, .15f));
+        Box("Crawl space ceiling", new Vector3(-7.25f, 2.3f, 6f), new Vector3(7.5f, 2f, 8f));
+        // The closed cell inside the crawl space: 1.5 x 0.4 x 0.5 inside, entered through a 0.2 x 0.2 hole in its front wall.
+        Box("Cell base", new Vector3(-6.85f, .3f, 5.5f), new Vector3(1.7f, .6f, .7f));
+        Box("Cell roof", new Vector3(-6.85f, 1.05f, 5.5f), new Vector3(1.7f, .1f, .7f));
+        Box("Cell back", new Vector3(-7.65f, .8f, 5.5f), new Vector3(.1f, .4f, .7f));
+        Box("Cell side", new Vector3(-6.85f, .8f, 5.2f), new Vector3(1.7f, .4f, .1f));
+        Box("Cell side", new Vector3(-6.85f, .8f, 5.8f), new Vector3(1.7f, .4f, .1f));
+        Box("Cell front", new Vector3(-6.05f, .65f, 5.5f), new Vector3(.1f, .1f, .5f));
+        Box("Cell front", new Vector3(-6.05f, .95f, 5.5f), new Vector3(.1f, .1f, .5f));
+        Box("Cell front", new Vector3(-6.05f, .8f, 5.325f), new Vector3(.1f, .2f, .15f));
+        Box("Cell front", new Vector3(-6.05f, .8f, 5.675f), new Vector3(.1f, .2f, .15f));
         StatsManager.instance.RunStartStats();
     }
 

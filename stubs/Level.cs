@@ -30,7 +30,7 @@ public static class Level
         new GameObject("Level Generator").AddComponent<LevelGenerator>().ItemParent = new GameObject("Level Items");
         CreateCameras();
         CreatePlayer(Vector3.zero, null);
-        Box("Floor", new Vector3(0f, -.5f, 0f), new Vector3(40f, 1f, 40f));
+        Box("Floor", new Vector3(-3f, -.5f, 4.5f), new Vector3(18f, 1f, 15f));
         Box("Far wall", new Vector3(0f, 2f, 6.5f), new Vector3(6f, 4f, 1f));
         Box("Crawl space ceiling", new Vector3(-7.25f, 2.3f, 6f), new Vector3(7.5f, 2f, 8f));
         // The closed cell inside the crawl space: 1.5 x 0.4 x 0.5 inside, entered through a 0.2 x 0.2 hole in its front wall.

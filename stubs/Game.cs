@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 
-public enum InputKey { Grab, Interact, Crouch }
+public enum InputKey { Grab }
 
 public class PlayerAvatar : MonoBehaviour, IPunObservable
 {

@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * .5f; }
-        public Vector3 size { get => extents * 2f; set => extents = value * .5f; }
+        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public void Expand(float amount) => extents += Vector3.one * (amount * .5f);

@@ -126,14 +126,15 @@ namespace EnderPearl.Tests
         }
 
         [Fact]
-        public void PearlWithNothingInItsWayMissesItsThrowerAndIsRemovedBelowTheWorld()
+        public void PearlThrownFromBesideAWallMissesItsThrowerAndIsRemovedBelowTheWorld()
         {
             Host.Stack();
+            Host.Throw(Level.FarWall);
             PlayerAvatar player = PlayerAvatar.instance;
             Vector3 start = player.transform.position;
-            Level.Aim(new Vector3(0f, 4f, -8f));
+            Level.Aim(Host.Eye + new Vector3(0f, 2.4f, -8f));
             Level.Held.Add(InputKey.Grab);
-            Engine.Frame();
+            for (int frame = 0; frame < 120 && Host.Pearls().Length == 0; frame++) Engine.Frame();
             Level.Held.Remove(InputKey.Grab);
             PearlProjectile pearl = Assert.Single(Host.Pearls());
             float lowest = 0f;
@@ -144,7 +145,7 @@ namespace EnderPearl.Tests
             }
             Assert.False(pearl);
             Assert.True(lowest < -200f);
-            Assert.Equal((start, 100), (player.transform.position, player.playerHealth.health));
+            Assert.Equal((start, 95), (player.transform.position, player.playerHealth.health));
         }
 
         [Fact]
@@ -157,6 +158,8 @@ namespace EnderPearl.Tests
             Host.Throw(Level.FarWall);
             Vector3 after = player.transform.position, shift = after - before;
             Assert.InRange(after.z, 4f, 6f - .3f);
+            Bounds body = PlayerController.instance.col.bounds;
+            Assert.All(Physics.OverlapBox(body.center, body.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore), c => Assert.True(PearlLanding.Ignore(c, player)));
             Assert.Equal(after, PlayerController.instance.transform.position);
             Assert.True(Vector3.Distance(camera.position, cameraBefore + shift) < 1e-3f);
             Assert.Equal(95, player.playerHealth.health);

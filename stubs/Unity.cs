@@ -44,7 +44,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is GameObject go) return (T)(Object)Engine.Clone(go, null);
             var copy = (Object)original.MemberwiseClone();
             copy.name = original.name + "(Clone)";
             if (copy is Texture2D texture) texture.pixels = (Color32[])texture.pixels.Clone();
@@ -272,14 +271,14 @@ namespace UnityEngine
             {
                 go.destroyed = true;
                 foreach (Transform child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (var c in go.components.ToArray()) DestroyNow(c);
+                foreach (var c in go.components.Where(c => c is not Transform).ToArray()) DestroyNow(c);
+                go.transform.destroyed = true;
                 go.transform.Reparent(null);
                 objects.Remove(go);
             }
             else if (obj is Component c)
             {
-                if (c is Transform && !c.gameObject.destroyed) { DestroyNow(c.gameObject); return; }
-                if (c is Transform) { c.destroyed = true; return; }
+                if (c is Transform) { DestroyNow(c.gameObject); return; }
                 c.gameObject.components.Remove(c);
                 if (c is MonoBehaviour b && b.awake) Call(b, "OnDestroy");
             }

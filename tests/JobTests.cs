@@ -60,11 +60,8 @@ namespace EnderPearl.Tests
         {
             GameObject stack = Host.Stack();
             Vector3 eye = Host.Eye;
-            Level.Aim(Level.FarWall);
+            PearlProjectile pearl = Host.Launch(Level.FarWall);
             Vector3 aim = PlayerAvatar.instance.localCamera.transform.forward;
-            Level.Held.Add(InputKey.Grab);
-            Engine.Frame();
-            PearlProjectile pearl = Assert.Single(Host.Pearls());
             Vector3 start = pearl.transform.position;
             Assert.True(Vector3.Distance(start, eye - Vector3.up * .1f) < .01f);
             Host.Frames(.1f);
@@ -81,10 +78,7 @@ namespace EnderPearl.Tests
         public void ShopTrialSpendsAndSavesNothing()
         {
             GameObject stack = Host.Stack(LevelKind.Shop);
-            Level.Aim(Level.FarWall);
-            Level.Held.Add(InputKey.Grab);
-            Engine.Frame();
-            Assert.Single(Host.Pearls());
+            Host.Launch(Level.FarWall);
             Assert.Equal("Ender Pearls (16)", Host.Shown(stack));
             Assert.DoesNotContain(Host.Name(stack), Host.Counts().Keys);
         }
@@ -94,10 +88,7 @@ namespace EnderPearl.Tests
         {
             GameObject stack = Host.Stack(saved: 1);
             string name = Host.Name(stack);
-            Level.Aim(Level.FarWall);
-            Level.Held.Add(InputKey.Grab);
-            Engine.Frame();
-            Assert.Single(Host.Pearls());
+            Host.Launch(Level.FarWall);
             Assert.False(stack);
             Assert.Null(GameAccess.HeldObject(PlayerAvatar.instance.physGrabber));
             Assert.DoesNotContain(name, Host.Counts().Keys);
@@ -132,11 +123,8 @@ namespace EnderPearl.Tests
             Host.Throw(Level.FarWall);
             PlayerAvatar player = PlayerAvatar.instance;
             Vector3 start = player.transform.position;
-            Level.Aim(Host.Eye + new Vector3(0f, 2.4f, -8f));
-            Level.Held.Add(InputKey.Grab);
-            for (int frame = 0; frame < 120 && Host.Pearls().Length == 0; frame++) Engine.Frame();
+            PearlProjectile pearl = Host.Launch(Host.Eye + new Vector3(0f, 2.4f, -8f));
             Level.Held.Remove(InputKey.Grab);
-            PearlProjectile pearl = Assert.Single(Host.Pearls());
             float lowest = 0f;
             for (int frame = 0; frame < 400 && pearl; frame++)
             {

@@ -65,14 +65,20 @@ namespace EnderPearl.Tests
             for (float t = 0f; t < seconds; t += 1f / 60f) Engine.Frame();
         }
 
-        /// <summary>Aims, holds Grab until a pearl leaves, and runs frames until it is gone; returns what the screen showed.</summary>
-        public static List<string> Throw(Vector3 target)
+        /// <summary>Aims and holds Grab until a pearl leaves; Grab stays held.</summary>
+        public static PearlProjectile Launch(Vector3 target)
         {
             Level.Aim(target);
             Level.Held.Add(InputKey.Grab);
             for (int frame = 0; frame < 120 && Pearls().Length == 0; frame++) Engine.Frame();
+            return Assert.Single(Pearls());
+        }
+
+        /// <summary>Throws at the target, lets go of Grab and runs frames until the pearl is gone; returns what the screen showed.</summary>
+        public static List<string> Throw(Vector3 target)
+        {
+            Launch(target);
             Level.Held.Remove(InputKey.Grab);
-            Assert.NotEmpty(Pearls());
             var shown = new List<string>();
             for (int frame = 0; frame < 600 && Pearls().Length > 0; frame++)
             {

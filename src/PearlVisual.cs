@@ -51,7 +51,8 @@ internal static class PearlVisual {
   float seconds=teleport?.45f:.18f; int sampleCount=(int)(22050*seconds); var samples=new float[sampleCount]; var r=new System.Random(teleport?911:404);
   // The throw tone sweeps from 500 Hz to 150 Hz and the teleport tone from 1120 Hz to 220 Hz;
   // sin(πp)(1−p) fades each in and out.
-  for(int i=0;i<samples.Length;i++) { double t=i/22050.0,p=t/seconds,f=teleport?220+900*(1-p)*(1-p):500-350*p; samples[i]=(float)((System.Math.Sin(t*f*System.Math.PI*2)*.3+(r.NextDouble()*2-1)*.25)*System.Math.Sin(System.Math.PI*p)*(1-p)); }
+  // The phase sums each sample's frequency, so the tone follows f; sin(t*f) would fall through 0 Hz.
+  double phase=0; for(int i=0;i<samples.Length;i++) { double t=i/22050.0,p=t/seconds,f=teleport?220+900*(1-p)*(1-p):500-350*p; phase+=f/22050.0; samples[i]=(float)((System.Math.Sin(phase*System.Math.PI*2)*.3+(r.NextDouble()*2-1)*.25)*System.Math.Sin(System.Math.PI*p)*(1-p)); }
   var clip=AudioClip.Create(teleport?"Pearl teleport":"Pearl throw",samples.Length,1,22050,false); clip.SetData(samples,0); UnityEngine.Object.DontDestroyOnLoad(clip); return clip;
  }
 }

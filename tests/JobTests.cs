@@ -75,6 +75,40 @@ namespace EnderPearl.Tests
         }
 
         [Fact]
+        public void ThrowAndTeleportTonesSweepThroughTheirStatedPitchHalfway()
+        {
+            Host.Stack();
+            Host.Launch(Level.FarWall);
+            AudioClip thrown = Host.Clip("Pearl throw"), teleport = null;
+            Level.Held.Remove(InputKey.Grab);
+            for (int frame = 0; frame < 600 && !teleport; frame++)
+            {
+                Engine.Frame();
+                teleport = Host.Clip("Pearl teleport");
+            }
+            Assert.InRange(PeakHertzHalfway(thrown), 325 - 40, 325 + 40);
+            Assert.InRange(PeakHertzHalfway(teleport), 445 - 40, 445 + 40);
+        }
+
+        static int PeakHertzHalfway(AudioClip clip)
+        {
+            var samples = (float[])HarmonyLib.AccessTools.Field(typeof(AudioClip), "samples").GetValue(clip);
+            int start = samples.Length / 2 - 200, peak = 0;
+            double best = 0;
+            for (int hertz = 20; hertz <= 1200; hertz += 5)
+            {
+                double re = 0, im = 0;
+                for (int i = start; i < start + 400; i++)
+                {
+                    re += samples[i] * Math.Cos(2 * Math.PI * hertz * i / 22050.0);
+                    im += samples[i] * Math.Sin(2 * Math.PI * hertz * i / 22050.0);
+                }
+                if (re * re + im * im > best) (best, peak) = (re * re + im * im, hertz);
+            }
+            return peak;
+        }
+
+        [Fact]
         public void ShopTrialSpendsAndSavesNothing()
         {
             GameObject stack = Host.Stack(LevelKind.Shop);

@@ -58,6 +58,7 @@ namespace EnderPearl.Tests
         public static string Name(GameObject stack) => GameAccess.InstanceName(stack.GetComponent<ItemAttributes>());
         public static string Shown(GameObject stack) => stack.GetComponent<ItemAttributes>().ShownName;
         public static PearlProjectile[] Pearls() => Engine.FindAll<PearlProjectile>().ToArray();
+        public static AudioClip Clip(string name) => Engine.FindAll<AudioSource>().Select(s => s.clip).FirstOrDefault(c => c && c.name == name);
         public static Vector3 Eye => PlayerAvatar.instance.localCamera.transform.position;
 
         public static void Frames(float seconds)

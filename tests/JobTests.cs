@@ -79,15 +79,10 @@ namespace EnderPearl.Tests
         {
             Host.Stack();
             Host.Launch(Level.FarWall);
-            AudioClip thrown = Host.Clip("Pearl throw"), teleport = null;
-            Level.Held.Remove(InputKey.Grab);
-            for (int frame = 0; frame < 600 && !teleport; frame++)
-            {
-                Engine.Frame();
-                teleport = Host.Clip("Pearl teleport");
-            }
+            AudioClip thrown = Host.Clip("Pearl throw");
+            Host.Throw(Level.FarWall);
             Assert.InRange(PeakHertzHalfway(thrown), 325 - 40, 325 + 40);
-            Assert.InRange(PeakHertzHalfway(teleport), 445 - 40, 445 + 40);
+            Assert.InRange(PeakHertzHalfway(Host.Clip("Pearl teleport")), 445 - 40, 445 + 40);
         }
 
         static int PeakHertzHalfway(AudioClip clip)
@@ -103,7 +98,8 @@ namespace EnderPearl.Tests
                     re += samples[i] * Math.Cos(2 * Math.PI * hertz * i / 22050.0);
                     im += samples[i] * Math.Sin(2 * Math.PI * hertz * i / 22050.0);
                 }
-                if (re * re + im * im > best) (best, peak) = (re * re + im * im, hertz);
+                double power = re * re + im * im;
+                if (power > best) (best, peak) = (power, hertz);
             }
             return peak;
         }

@@ -19,7 +19,7 @@ namespace ZALDEDEX.EnderPearl
 
         public static string Name(int count)
         {
-            return "Ender Pearls (" + Math.Max(0, Math.Min(16, count)).ToString() + ")";
+            return "Ender Pearls (" + Math.Max(0, Math.Min(PearlRules.StackSize, count)).ToString() + ")";
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace ZALDEDEX.EnderPearl
         public static byte[] Mask(int count)
         {
             var bytes = new byte[32 * 32];
-            string text = Math.Max(0, Math.Min(16, count)).ToString(CultureInfo.InvariantCulture);
+            string text = Math.Max(0, Math.Min(PearlRules.StackSize, count)).ToString(CultureInfo.InvariantCulture);
             const int paintedScale = 2;
             // The two-digit width is 14 pixels, so this keeps the last digit ending near column 30
             // and leaves room for the shadow's one-pixel shift right.
@@ -305,7 +305,7 @@ namespace ZALDEDEX.EnderPearl
         }
     }
 
-    [BepInEx.BepInPlugin("ZALDEDEX.EnderPearl", "EnderPearl", "5.0.0")]
+    [BepInEx.BepInPlugin(Guid, Name, Version)]
     [BepInEx.BepInDependency("REPOLib", "4.3.0")]
     public sealed class EnderPearlPlugin : BepInEx.BaseUnityPlugin
     {

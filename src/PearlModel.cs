@@ -38,15 +38,15 @@ using System;using UnityEngine;namespace ZALDEDEX.EnderPearl
    // UploadMeshData(true) drops the CPU copy, so this mesh can no longer be read or edited from
    // script.
    mesh.RecalculateBounds();mesh.UploadMeshData(true);
-   var texture=new Texture2D(128,64,TextureFormat.RGBA32,true){name="Ender Pearl teal glaze",filterMode=FilterMode.Point,wrapModeU=TextureWrapMode.Repeat,wrapModeV=TextureWrapMode.Clamp,anisoLevel=2};
+   var texture=new Texture2D(PearlModelData.TextureWidth,PearlModelData.TextureHeight,TextureFormat.RGBA32,true){name="Ender Pearl teal glaze",filterMode=FilterMode.Point,wrapModeU=TextureWrapMode.Repeat,wrapModeV=TextureWrapMode.Clamp,anisoLevel=2};
    // Apply(true, true) builds mipmaps and then makes the texture unreadable.
    texture.SetPixelData(data.Pixels,0);texture.Apply(true,true);
    material=new Material(shader){name="Ender Pearl polished teal",mainTexture=texture};
    if(material.HasProperty("_Color"))material.SetColor("_Color",Color.white);
-   if(material.HasProperty("_Metallic"))material.SetFloat("_Metallic",.32f);
-   if(material.HasProperty("_Glossiness"))material.SetFloat("_Glossiness",.62f);
+   if(material.HasProperty("_Metallic"))material.SetFloat("_Metallic",PearlModelData.Metallic);
+   if(material.HasProperty("_Glossiness"))material.SetFloat("_Glossiness",PearlModelData.Smoothness);
    if(material.HasProperty("_EmissionMap")&&material.HasProperty("_EmissionColor"))
-   {material.EnableKeyword("_EMISSION");material.SetTexture("_EmissionMap",texture);material.SetColor("_EmissionColor",Color.white*.055f);}
+   {material.EnableKeyword("_EMISSION");material.SetTexture("_EmissionMap",texture);material.SetColor("_EmissionColor",Color.white*PearlModelData.Emission);}
    // The shared assets outlive scene loads, because the static fields keep pointing at them.
    if(Application.isPlaying)
    {

@@ -107,7 +107,7 @@ namespace ZALDEDEX.EnderPearl
      lastStateTime=info.SentServerTime;
      // Back-dates the sample by the sent fraction of a step. Example: fraction 0.4 gives 0.02 s
      // earlier, a 0.05 s step.
-     render.Push(nextPosition,info.SentServerTime-v[6]*0.05,info.SentServerTime,PhotonNetwork.Time);
+     render.Push(nextPosition,info.SentServerTime-v[6]*PearlRules.TickSeconds,info.SentServerTime,PhotonNetwork.Time);
      previousPosition=position;
      position=nextPosition;velocity=nextVelocity;leftOwner=owned;owner=player;initialized=true;
     if(finished&&!ended){ended=true;destroyAt=Time.time+.5f;foreach(var r in GetComponentsInChildren<Renderer>())r.enabled=false;}

@@ -8,5 +8,5 @@ internal static class PearlSaveCleanup {
  /// Whenever the game removes an item, its saved charge count is removed too, so no stale entry
  /// stays behind.
  /// </summary>
- [HarmonyPostfix] static void Postfix(StatsManager __instance,string instanceName) { if(GameAccess.Stats(__instance).TryGetValue("ZALDEDEX.EnderPearl.Count",out var counts)) counts.Remove(instanceName); }
+ [HarmonyPostfix] static void Postfix(StatsManager __instance,string instanceName) { if(GameAccess.Stats(__instance).TryGetValue(PearlSaveState.CountKey,out var counts)) counts.Remove(instanceName); }
 }

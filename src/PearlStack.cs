@@ -10,7 +10,7 @@ namespace ZALDEDEX.EnderPearl;
 /// <summary>Sixteen throwing charges per item, kept with the run.</summary>
 public sealed class PearlStack : MonoBehaviour, IPunObservable
 {
-    int count = 16, shownCount = -1;
+    int count = PearlRules.StackSize, shownCount = -1;
     PhotonView view; PhysGrabObject phys; ItemAttributes attrs; ItemEquippable equipment;
     Texture2D countTexture; Sprite countIcon;
     bool initialized, spent;
@@ -49,11 +49,11 @@ public sealed class PearlStack : MonoBehaviour, IPunObservable
         // item has an instance name or is a shop trial; other clients receive it by RPC or
         // serialization.
         if(!initialized&&SemiFunc.IsMasterClientOrSingleplayer()&&(IsShopTrial||!string.IsNullOrEmpty(GameAccess.InstanceName(attrs)))) {
-            count=16;
+            count=PearlRules.StackSize;
             if(UsesSavedCount) {
                 Dictionary<string,int> counts=Counts(); string name=GameAccess.InstanceName(attrs);
                 // Saved counts are clamped to 0..16; a saved 0 removes the item right away.
-                if(counts.TryGetValue(name,out int saved)) count=Mathf.Clamp(saved,0,16);
+                if(counts.TryGetValue(name,out int saved)) count=Mathf.Clamp(saved,0,PearlRules.StackSize);
             }
             initialized=true; RefreshPresentation(); SyncCount(); if(count==0) { ConsumeEmpty(); return; }
         }
@@ -139,7 +139,7 @@ public sealed class PearlStack : MonoBehaviour, IPunObservable
         if(!SemiFunc.MasterOnlyRPC(info)) return;
         // The master's count is taken as final on every client and saved, so the stored value
         // matches wherever the run is saved.
-        count=Mathf.Clamp(remaining,0,16); initialized=true; RefreshPresentation(); SaveCount();
+        count=Mathf.Clamp(remaining,0,PearlRules.StackSize); initialized=true; RefreshPresentation(); SaveCount();
         PlayerAvatar player=GameAccess.Player(playerId);
         if(player!=null) {
             PearlUser user=player.GetComponent<PearlUser>()??player.gameObject.AddComponent<PearlUser>();
@@ -151,7 +151,7 @@ public sealed class PearlStack : MonoBehaviour, IPunObservable
     void SyncCount() { if(SemiFunc.IsMultiplayer()) view.RPC(nameof(CountRPC),RpcTarget.Others,count); }
     [PunRPC]
     public void CountRPC(int remaining,PhotonMessageInfo info=default) {
-        if(SemiFunc.MasterOnlyRPC(info)) { count=Mathf.Clamp(remaining,0,16); initialized=true; RefreshPresentation(); }
+        if(SemiFunc.MasterOnlyRPC(info)) { count=Mathf.Clamp(remaining,0,PearlRules.StackSize); initialized=true; RefreshPresentation(); }
     }
     void ConsumeEmpty() {
         // Guards against double removal when ConsumeEmpty is reached from both initialization and
@@ -171,7 +171,7 @@ public sealed class PearlStack : MonoBehaviour, IPunObservable
         // Both values are always read before the sender check so the stream stays aligned, even
         // when the data is dropped.
         if(info.Sender!=PhotonNetwork.MasterClient) return;
-        count=Mathf.Clamp(incoming,0,16); initialized=incomingInitialized;
+        count=Mathf.Clamp(incoming,0,PearlRules.StackSize); initialized=incomingInitialized;
         if(initialized) RefreshPresentation(); if(incomingInitialized) SaveCount();
     }
     void OnGUI() {

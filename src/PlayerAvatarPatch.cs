@@ -208,7 +208,7 @@ internal static class GameAccess
         FinishCarry(p,carryId,eye,forward);
         mover.LocalMoveComplete();
         // The 5 health cost is charged last, after the move has been reported complete.
-        p.playerHealth.Hurt(5,false);
+        p.playerHealth.Hurt(PearlRules.Damage,false);
     }
 }
 

@@ -52,8 +52,8 @@ namespace ZALDEDEX.EnderPearl
    if(held==null||!held||!held.GetComponent<PearlStack>())return;
    // Preserve the carried PhysGrabObject's current offset from the starting
    // body position.
-   Vector3 grabberOffset=root-p.transform.position;
-   if(!PearlPlacement.TryCarriedSphere(arrivalBody.center,held.transform.position+grabberOffset,.18f,c=>Ignore(c,p),out position))
+   Vector3 shift=root-p.transform.position;
+   if(!PearlPlacement.TryCarriedSphere(arrivalBody.center,held.transform.position+shift,.18f,c=>Ignore(c,p),out position))
     return;
    // -1 marks a carry in single player, where there is no network view id.
    viewId=held.GetComponent<PhotonView>().ViewID;if(!SemiFunc.IsMultiplayer())viewId=-1;

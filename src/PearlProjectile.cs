@@ -29,8 +29,8 @@ namespace ZALDEDEX.EnderPearl
   /// <summary>
   /// Runs once; a second call, from instantiation or a direct call, is ignored.
   /// </summary>
-  public void Initialize(int ownerId,DVec speed,double? createdAt=null)
-  {if(initialized)return;owner=ownerId;position=GameAccess.D(transform.position);velocity=speed;initialized=true;previousPosition=position;render.Seed(position,createdAt??PhotonNetwork.Time);
+  public void Initialize(int ownerId,DVec initialVelocity,double? createdAt=null)
+  {if(initialized)return;owner=ownerId;position=GameAccess.D(transform.position);velocity=initialVelocity;initialized=true;previousPosition=position;render.Seed(position,createdAt??PhotonNetwork.Time);
    if(LevelGenerator.Instance&&LevelGenerator.Instance.ItemParent)transform.SetParent(LevelGenerator.Instance.ItemParent.transform,true);}
   void Update()
   {
@@ -99,7 +99,7 @@ namespace ZALDEDEX.EnderPearl
    if(stream.IsWriting)
    {stream.SendNext(new[]{position.X,position.Y,position.Z,velocity.X,velocity.Y,velocity.Z,clock.Fraction});stream.SendNext(leftOwner);stream.SendNext(ended);stream.SendNext(owner);}
    else
-   {double[] v=(double[])stream.ReceiveNext();bool owned=(bool)stream.ReceiveNext(),finished=(bool)stream.ReceiveNext();int player=(int)stream.ReceiveNext();
+   {double[] v=(double[])stream.ReceiveNext();bool hasLeftOwner=(bool)stream.ReceiveNext(),finished=(bool)stream.ReceiveNext();int player=(int)stream.ReceiveNext();
     // Accepts only newer state from the master; older or duplicate packets are dropped.
     if(v.Length!=7||info.Sender!=PhotonNetwork.MasterClient||info.SentServerTime<=lastStateTime)return;
      DVec nextPosition=new DVec(v[0],v[1],v[2]),nextVelocity=new DVec(v[3],v[4],v[5]);
@@ -109,7 +109,7 @@ namespace ZALDEDEX.EnderPearl
      // earlier, a 0.05 s step.
      render.Push(nextPosition,info.SentServerTime-v[6]*PearlRules.TickSeconds,info.SentServerTime,PhotonNetwork.Time);
      previousPosition=position;
-     position=nextPosition;velocity=nextVelocity;leftOwner=owned;owner=player;initialized=true;
+     position=nextPosition;velocity=nextVelocity;leftOwner=hasLeftOwner;owner=player;initialized=true;
     if(finished&&!ended){ended=true;destroyAt=Time.time+.5f;foreach(var r in GetComponentsInChildren<Renderer>())r.enabled=false;}
    }
   }

@@ -26,8 +26,8 @@ internal static class GameAccess
     internal static readonly AccessTools.FieldRef<PhysGrabObject, List<PhysGrabber>> Grabbers=AccessTools.FieldRefAccess<PhysGrabObject,List<PhysGrabber>>("playerGrabbing");
     internal static readonly AccessTools.FieldRef<ItemAttributes, string> InstanceName=AccessTools.FieldRefAccess<ItemAttributes,string>("instanceName");
     internal static readonly AccessTools.FieldRef<ItemAttributes, bool> ShopItem=AccessTools.FieldRefAccess<ItemAttributes,bool>("shopItem");
-    internal static readonly AccessTools.FieldRef<StatsManager, System.Collections.Generic.SortedDictionary<string, System.Collections.Generic.Dictionary<string,int>>> Stats=
-        AccessTools.FieldRefAccess<StatsManager,System.Collections.Generic.SortedDictionary<string,System.Collections.Generic.Dictionary<string,int>>>("dictionaryOfDictionaries");
+    internal static readonly AccessTools.FieldRef<StatsManager, SortedDictionary<string, Dictionary<string,int>>> Stats=
+        AccessTools.FieldRefAccess<StatsManager,SortedDictionary<string,Dictionary<string,int>>>("dictionaryOfDictionaries");
     internal static readonly AccessTools.FieldRef<PlayerController, Rigidbody> Body=AccessTools.FieldRefAccess<PlayerController,Rigidbody>("rb");
     internal static readonly AccessTools.FieldRef<PlayerController, float> InputDisabled=AccessTools.FieldRefAccess<PlayerController,float>("InputDisableTimer");
     internal static readonly AccessTools.FieldRef<PlayerController, Vector3> PreviousPosition=AccessTools.FieldRefAccess<PlayerController,Vector3>("positionPrevious");
@@ -377,12 +377,12 @@ internal static class PearlContent
         ItemEquippable equippable=itemRoot.GetComponent<ItemEquippable>();
         if(equippable)equippable.ItemIcon=PearlVisual.Icon;
         PearlVisual.AddPearl(itemRoot.transform,.32f);
-        PearlStack items=itemRoot.AddComponent<PearlStack>();
+        PearlStack stack=itemRoot.AddComponent<PearlStack>();
         PhotonView itemView=itemRoot.GetComponent<PhotonView>();
         // Null entries left by the destroyed grenade behaviours are removed before PearlStack is
         // added for synchronisation.
         itemView.ObservedComponents.RemoveAll(c=>!c);
-        itemView.ObservedComponents.Add(items);
+        itemView.ObservedComponents.Add(stack);
         itemView.RefreshRpcMonoBehaviourCache();
         // The root is reactivated before registration; it stays hidden because its holder is
         // inactive.
